@@ -95,7 +95,8 @@ namespace Organization.Token.Generator.Tests
             var token = Assert.Single(Directory.GetFiles(Path.Combine(_folder, "out"), "org_12345678_*.xml"));
             Assert.Contains("Signed token stored as " + Path.Combine("out", Path.GetFileName(token)) + Environment.NewLine + "Done.", run.Output);
             var text = File.ReadAllText(token);
-            Assert.Contains(">12345678<", text);
+            Assert.Contains("NameID>12345678<", text);
+            Assert.Contains("AttributeValue>12345678<", text);
             Assert.Contains(">Test Organization<", text);
             Assert.Contains(">Zorgaanbieder Certificaat<", text);
             Assert.DoesNotContain("{", text);
