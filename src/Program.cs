@@ -55,7 +55,6 @@ namespace Organization.Token.Generator
         {
             _configurationSection = new ConfigurationSection();
 
-            var logPath = _configurationSection.LogPath;
             try
             {
                 var configuration = new Configuration(
@@ -131,14 +130,12 @@ namespace Organization.Token.Generator
                 var xml = System.IO.File.ReadAllText("Template.Xml", Encoding.UTF8);
 
                 var timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-                var timestamp2 = timestamp;
 
-                var final = xml;
-                final = xml.Replace("{IssueInstant}", timestamp2);
-                var timestamp3 = DateTime.UtcNow.Subtract(new TimeSpan(0, 0, 1, 0)).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-                final = final.Replace("{NotBefore}", timestamp3);
-                var timestamp4 = DateTime.UtcNow.AddMonths(120).AddDays(-1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-                final = final.Replace("{NotOnOrAfter}", timestamp4);
+                var final = xml.Replace("{IssueInstant}", timestamp);
+                var notBefore = DateTime.UtcNow.Subtract(new TimeSpan(0, 0, 1, 0)).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                final = final.Replace("{NotBefore}", notBefore);
+                var notOnOrAfter = DateTime.UtcNow.AddMonths(120).AddDays(-1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                final = final.Replace("{NotOnOrAfter}", notOnOrAfter);
 
                 final = final.Replace("{ID}", Guid.NewGuid().ToString());
                 final = final.Replace("{URA}", _configurationSection.OrganizationURA);
