@@ -12,9 +12,9 @@ namespace Organization.Token.Generator
             return collection.Cast<X509Certificate2>().FirstOrDefault(certificate => certificate.HasPrivateKey);
         }
 
-        internal static X509Certificate2 OpenCertificateByThumbprint(string thumbrint)
+        internal static X509Certificate2 OpenCertificateByThumbprint(string thumbprint)
         {
-            return OpenCertificateCurrentUser(thumbrint) ?? OpenCertificateLocalMachine(thumbrint);
+            return OpenCertificateCurrentUser(thumbprint) ?? OpenCertificateLocalMachine(thumbprint);
         }
 
         private static X509Certificate2 OpenCertificateLocalMachine(string certificateThumbPrint)

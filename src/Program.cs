@@ -18,7 +18,7 @@ namespace Organization.Token.Generator
         static void Main(string[] args)
         {
             Initialize();
-            InitializaCallbacks();
+            InitializeCallbacks();
 
             if (_configurationSection.CertificateThumbprint != null && _configurationSection.CertificateThumbprint.Length > 10)
                 Start(_configurationSection.CertificateThumbprint);  
@@ -33,20 +33,20 @@ namespace Organization.Token.Generator
             Console.ReadLine();
         }
 
-        private static void InitializaCallbacks()
+        private static void InitializeCallbacks()
         {
             if (_sessionManager != null && _transactionManager != null)
             {
                 _sessionManager.SessionOpenCancelled += SessionManager_SessionOpenCancelled;
                 _sessionManager.SessionOpened += SessionManager_SessionOpened;
                 _transactionManager.TransactionActionFinished += TransactionManager_TransactionActionFinished;
-                _transactionManager.TransactionActionCancelled += _transactionManager_TransactionActionCancelled;
+                _transactionManager.TransactionActionCancelled += TransactionManager_TransactionActionCancelled;
             }
             else
                 HandleError("Cannot initialize callbacks.");
         }
 
-        private static void _transactionManager_TransactionActionCancelled(object sender, TransactionCancelledEventArgs eventArgs)
+        private static void TransactionManager_TransactionActionCancelled(object sender, TransactionCancelledEventArgs eventArgs)
         {
             HandleError("Cannot sign. " + eventArgs.Reason.ToString());
         }
