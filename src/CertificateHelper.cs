@@ -9,7 +9,7 @@ namespace Organization.Token.Generator
         {
             var collection = new X509Certificate2Collection();
             collection.Import(certificatePath, certificatePassword, X509KeyStorageFlags.PersistKeySet);
-            return collection.Cast<X509Certificate2>().FirstOrDefault(certificate => certificate.HasPrivateKey);
+            return collection.FirstOrDefault(certificate => certificate.HasPrivateKey);
         }
 
         internal static X509Certificate2 OpenCertificateByThumbprint(string thumbprint)
